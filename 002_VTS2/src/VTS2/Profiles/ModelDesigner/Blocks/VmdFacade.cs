@@ -10,6 +10,7 @@ using VTS2.Base.Data.RequiredSchema;
 using VTS2.Base.Data.SchemaRT;
 using VTS2.Base.Data.Types;
 using VTS2.Base.Utilities;
+using VTS2.Profiles.ModelDesigner.Utils;
 using VXV = RentaRel.archITekt.Core.Api;
 using vsd = VTS2.Base.Utils;
 

@@ -202,7 +202,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                         continue;
                     if (!dicUnnamedStructFields.TryGetValue(vts_field.Name, out string aStructFieldName))
                         aStructFieldName = vts_field.Name;
-                    SetValue(a_target, vts_field, aStructFieldName, value);
+                    SetValue((IMdDataGroup)a_target, vts_field, aStructFieldName, value);
                 }
             }
 
@@ -246,7 +246,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                     var value = a_src.ResolveField(pr, null);
                     if (value != null)
                     {
-                        SetValue(a_target, pr.TargetField, pr.TargetField.Name, value);
+                        SetValue((IMdDataGroup)a_target, pr.TargetField, pr.TargetField.Name, value);
                     }
                 }
             }

@@ -68,6 +68,20 @@ namespace VTS2.Profiles.ModelDesigner.Utils
 			}
 		}
 
+		/// <summary>
+		/// Merges the schema texts in turn, the first non-empty one as the base, and returns the
+		/// merged text.
+		/// </summary>
+		public static string Merge( params string[] a_schemas )
+		{
+			XmlSchemaMerger merger = new XmlSchemaMerger();
+			foreach( string schema in a_schemas )
+			{
+				merger.MergeSchema( schema );
+			}
+			return merger.MergedSchemaText;
+		}
+
 		public virtual void MergeSchema( string a_schema )
 		{
 			// An empty schema string changes nothing; a null string throws here.

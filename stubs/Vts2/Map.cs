@@ -1,0 +1,272 @@
+// Stand-in for the host's mappings (VTS2.Base.Data.Map, .Map.Operations, .RequiredSchema): the
+// in-place mapping with its operations and extensions, comparing schemas by name, and the checks
+// of a required schema. Evaluating a mapping comes with the issues for blocks and for mapping
+// operations; until then those members throw NotImplementedException.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Xml.Serialization;
+
+namespace VTS2.Base.Data.Map
+{
+   using VTS2.Base.Data.Map.Operations;
+
+   /// <summary>A mapping that changes a schema in place by its operations, and its records the same way.</summary>
+   public class SchemaMapInPlace
+   {
+      public SchemaMapInPlace()
+         : this(new SchemaSpec())
+      {
+      }
+
+      public SchemaMapInPlace(SchemaSpec a_schema)
+      {
+         Schema = a_schema;
+      }
+
+      /// <summary>The factories of the extensions that every mapping gets.</summary>
+      public static List<ISmipExtensionFactory> GlobalExtensions { get; } = new List<ISmipExtensionFactory>();
+
+      public SchemaSpec Schema { get; }
+      public bool GreedyValidation { get; set; }
+      public string Name { get; set; }
+      public string ConversionPolicyName { get; set; }
+      [XmlIgnore]
+      public bool DeeplyPreparingToRun { get; private set; }
+
+      /// <summary>The output schema of the last EvalSchema.</summary>
+      [XmlIgnore]
+      public IRootedBso OutputSchemaRt { get; private set; }
+
+      public SchemaSpec EvalSchema(bool a_markChanges, SchemaSpec a_input, List<SchemaError> a_errors, bool a_isRunning, CancellationToken a_cancel)
+         => throw new NotImplementedException();
+
+      public void Forget2DOutputInRt() => throw new NotImplementedException();
+
+      /// <summary>The thread's input record mapped, or null after a mapping error.</summary>
+      public DataRecord EvalData(IMappingThreadData a_threadData) => throw new NotImplementedException();
+
+      public SchemaMapInPlace Clone() => throw new NotImplementedException();
+
+      /// <summary>The data of the thread that a mapping runs records on (a block's runner).</summary>
+      public interface IMappingThreadData
+      {
+         DataRecord InputRecord { get; set; }
+         Runner SmipRunner { get; }
+         List<ErrorDescr> Errors { get; }
+      }
+
+      /// <summary>What an operation keeps for one mapping thread: made by its CreateRunner.</summary>
+      public class IRollbackData
+      {
+         protected IRollbackData(Runner a_smipRunner, SimpleSchemaOperation a_operation)
+         {
+            SmipRunner = a_smipRunner;
+            Operation = a_operation;
+         }
+
+         public Runner SmipRunner { get; }
+         public SimpleSchemaOperation Operation { get; }
+      }
+
+      /// <summary>Runs the mapping on one thread's records.</summary>
+      public class Runner
+      {
+         private readonly SchemaMapInPlace m_map;
+         private readonly IMappingThreadData m_threadData;
+         private readonly Action<ValidationMsg> m_onValidationError;
+         private readonly IDictionary<string, object> m_dictRepo;
+
+         public Runner(SchemaMapInPlace a_map, IMappingThreadData a_threadData, Action<ValidationMsg> a_onValidationError, IDictionary<string, object> a_dictRepo)
+         {
+            m_map = a_map;
+            m_threadData = a_threadData;
+            m_onValidationError = a_onValidationError;
+            m_dictRepo = a_dictRepo;
+         }
+
+         public DataRecord InputRecord
+         {
+            get => m_threadData.InputRecord;
+            set => m_threadData.InputRecord = value;
+         }
+
+         /// <summary>What a_operation's CreateRunner made for this thread.</summary>
+         public T GetRollbackData<T>(SimpleSchemaOperation a_operation) where T : IRollbackData => throw new NotImplementedException();
+      }
+   }
+
+   public interface ISmipExtensionFactory
+   {
+      ISmipExtension Create(SchemaMapInPlace a_map);
+   }
+
+   /// <summary>An extension of one mapping, made by a factory of SchemaMapInPlace.GlobalExtensions.</summary>
+   public interface ISmipExtension
+   {
+      ISmipExtensionFactory Factory { get; }
+      ISmipRunnerExtension CreateRunner(SchemaMapInPlace.Runner a_runner);
+      void AfterSchemaMap(RecordSpec a_record);
+      ISmipExtension Clone(SchemaMapInPlace a_newMap);
+
+      /// <summary>Reorders a_affectedOps when operations are added (a_isAdding) or changed; says whether it changed them.</summary>
+      bool FixOperations(bool a_isAdding, RecordSpec a_opSchema, List<SimpleSchemaOperation> a_affectedOps);
+   }
+
+   public interface ISmipRunnerExtension
+   {
+   }
+
+   public interface IAnnotationSettingOperation
+   {
+      /// <summary>Takes a_annotation as the operation's setting when it is of the operation's kind.</summary>
+      bool TryEditAnnotation(BaseSchemaObject a_object, AnnotationBase a_annotation);
+   }
+
+   public enum MapInPlaceNodeState
+   {
+      Mappend
+   }
+
+   public static class SchemaMerger
+   {
+      /// <summary>
+      /// Compares a_right's fields and child records with a_left's by name: a_onBoth(left, right)
+      /// for each field in both, a_onLeftMissing(left record, right member) for each member that
+      /// a_left lacks; child records in both are compared in turn.
+      /// </summary>
+      public static void DiffByNameRecursively(RecordSpecF a_left, RecordSpecF a_right, Action<FieldSpecF, FieldSpecF> a_onBoth, Action<RecordSpecF, BaseSchemaObject> a_onLeftMissing)
+      {
+         foreach (var field in a_right.Fields)
+         {
+            var left = a_left.Fields[field.Name];
+            if (left == null)
+               a_onLeftMissing(a_left, field);
+            else
+               a_onBoth(left, field);
+         }
+         foreach (var record in a_right.ChildRecords)
+         {
+            var left = a_left.ChildRecords[record.Name];
+            if (left == null)
+               a_onLeftMissing(a_left, record);
+            else
+               DiffByNameRecursively(left, record, a_onBoth, a_onLeftMissing);
+         }
+      }
+   }
+}
+
+namespace VTS2.Base.Data.Map.Operations
+{
+   /// <summary>
+   /// An operation of a mapping, on a record or field of its schema. The mapping gives it its
+   /// MapInPlace, SchemaPath and resolver, evaluates it on the schema and runs it on each record.
+   /// </summary>
+   public abstract class SimpleSchemaOperation
+   {
+      /// <summary>The resolver that the operation evaluates and runs against.</summary>
+      protected PathResolver m_resolver;
+
+      /// <summary>The resolver of SchemaPath, given by the mapping.</summary>
+      protected internal PathResolver m_schemaPathResolver;
+
+      [XmlIgnore]
+      public SchemaMapInPlace MapInPlace { get; internal set; }
+
+      [XmlIgnore]
+      public SchemaPath SchemaPath { get; internal set; }
+
+      public event EventHandler<ModificationArgs> Modified;
+
+      public abstract string OperationInfo { get; }
+      public abstract string Info { get; }
+      protected internal abstract IEnumerable<SchemaPath> InputPathsV { get; }
+      protected internal abstract IEnumerable<SchemaPath> OutputPathsV { get; }
+
+      protected internal virtual SimpleSchemaOperation Clone() => (SimpleSchemaOperation)MemberwiseClone();
+
+      protected internal abstract void EvalSchemaCore(SchemaSpec a_schema, BaseSchemaObject a_schemaObject, List<SchemaError> a_errors);
+
+      protected internal virtual void MarkChangesCore(SchemaSpec a_schema, BaseSchemaObject a_object) => throw new NotImplementedException();
+
+      public abstract void EvalRecord(SchemaMapInPlace.Runner a_runner);
+
+      public abstract SchemaMapInPlace.IRollbackData CreateRunner(SchemaMapInPlace.Runner a_runner);
+
+      protected void AddMapInPlaceInfo(BaseSchemaObject a_object, MapInPlaceNodeState a_state) => throw new NotImplementedException();
+
+      /// <summary>The records of the runner's input record at m_resolver.</summary>
+      protected IReadOnlyList<DataRecord> GetRecords(SchemaMapInPlace.Runner a_runner, bool a_create) => throw new NotImplementedException();
+
+      protected void OnModified(ModificationArgs a_args) => Modified?.Invoke(this, a_args);
+
+      protected void ModifyProperty<T>(ref T a_field, T a_value, ModificationType a_type)
+      {
+         if (EqualityComparer<T>.Default.Equals(a_field, a_value))
+            return;
+         a_field = a_value;
+         OnModified(new ModificationArgs(a_type));
+      }
+   }
+
+   /// <summary>The base of the operations that query records.</summary>
+   public abstract class QueryOperationBase : SimpleSchemaOperation
+   {
+      /// <summary>Moves the operations of type T before the others; says whether it moved any.</summary>
+      public static bool MoveAddResolveOpsUp<T>(bool a_isAdding, SchemaMapInPlace a_map, RecordSpec a_opSchema, List<SimpleSchemaOperation> a_affectedOps)
+         where T : SimpleSchemaOperation
+         => throw new NotImplementedException();
+   }
+
+   /// <summary>The host version from which a setting is offered.</summary>
+   [AttributeUsage(AttributeTargets.Property)]
+   public class EnabledFromVersionAttribute : Attribute
+   {
+      public EnabledFromVersionAttribute(string a_version)
+      {
+         Version = a_version;
+      }
+
+      public string Version { get; }
+   }
+}
+
+namespace VTS2.Base.Data.RequiredSchema
+{
+   /// <summary>A check that a schema holds what a block or an operation requires.</summary>
+   public interface IRequiredSchemaCheck
+   {
+   }
+
+   public interface IRequiredSchemaProvider
+   {
+      IRequiredSchemaCheck GetReqSchema(IServiceProvider a_services, RecordSpecF a_record);
+   }
+
+   public abstract class RequiredSchemaCheckBase : IRequiredSchemaCheck
+   {
+      public RequiredSchemaCheckConfig Config { get; set; }
+
+      /// <summary>How a schema is matched against the required one.</summary>
+      public class RequiredSchemaCheckConfig
+      {
+         public enum MismatchResult
+         {
+            Ignore
+         }
+
+         public bool CaseSensitive { get; set; }
+         public bool NonRecursive { get; set; }
+         public bool RootMustMatch { get; set; }
+         public MismatchResult ExtraFields { get; set; }
+         public MismatchResult ExtraRecords { get; set; }
+      }
+   }
+
+   /// <summary>Requires the records and fields of Root.</summary>
+   public class RSCSimple : RequiredSchemaCheckBase
+   {
+      public RecordSpec Root { get; set; }
+   }
+}
