@@ -1,9 +1,9 @@
 // Stand-in for the host's mappings (VTS2.Base.Data.Map, .Map.Operations, .RequiredSchema): the
 // in-place mapping with its operations and extensions, comparing schemas by name, and the checks
-// of a required schema. Evaluating a mapping comes with the issues for blocks and for mapping
-// operations; until then those members throw NotImplementedException.
+// of a required schema.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Xml.Serialization;
 
@@ -14,6 +14,12 @@ namespace VTS2.Base.Data.Map
    /// <summary>A mapping that changes a schema in place by its operations, and its records the same way.</summary>
    public class SchemaMapInPlace
    {
+      /// <summary>The code of a record's mapping error that carries no description of its own.</summary>
+      public static readonly ErrorCode MappingError = new ErrorCode("SchemaMapInPlace_EvalData");
+
+      private List<ISmipExtension> m_extensions;
+      private List<MapOperation> m_operations = new List<MapOperation>();
+
       public SchemaMapInPlace()
          : this(new SchemaSpec())
       {
@@ -22,10 +28,18 @@ namespace VTS2.Base.Data.Map
       public SchemaMapInPlace(SchemaSpec a_schema)
       {
          Schema = a_schema;
+         m_extensions = GlobalExtensions.Select(f => f.Create(this)).ToList();
       }
 
       /// <summary>The factories of the extensions that every mapping gets.</summary>
       public static List<ISmipExtensionFactory> GlobalExtensions { get; } = new List<ISmipExtensionFactory>();
+
+      /// <summary>
+      /// The operation types that a serializer of mappings must be given as extra types: those of
+      /// the assemblies of GlobalExtensions' factories.
+      /// </summary>
+      public static Type[] OperationTypes => GlobalExtensions.Select(f => f.GetType().Assembly).Distinct().SelectMany(a => a.GetTypes())
+         .Where(t => typeof(SimpleSchemaOperation).IsAssignableFrom(t) && !t.IsAbstract).ToArray();
 
       public SchemaSpec Schema { get; }
       public bool GreedyValidation { get; set; }
@@ -34,19 +48,102 @@ namespace VTS2.Base.Data.Map
       [XmlIgnore]
       public bool DeeplyPreparingToRun { get; private set; }
 
+      /// <summary>The operations in the order they run, each with the path of its record.</summary>
+      [XmlElement("Operation")]
+      public List<MapOperation> Operations => m_operations;
+
       /// <summary>The output schema of the last EvalSchema.</summary>
       [XmlIgnore]
       public IRootedBso OutputSchemaRt { get; private set; }
 
+      /// <summary>
+      /// Adds a_operation on the record at a_path; the extensions may then reorder the operations on
+      /// that path (they get no record schema: the mapping keeps none of its own).
+      /// </summary>
+      public void AddOperation(SchemaPath a_path, SimpleSchemaOperation a_operation)
+      {
+         m_operations.Add(new MapOperation { Path = a_path, Operation = a_operation });
+         var onPath = m_operations.Where(o => o.Path == a_path.ToString()).ToList();
+         var ops = onPath.Select(o => o.Operation).ToList();
+         foreach (var extension in m_extensions)
+            extension.FixOperations(true, null, ops);
+         var slots = onPath.Select(o => m_operations.IndexOf(o)).ToList();
+         for (int i = 0; i < slots.Count; i++)
+            m_operations[slots[i]] = onPath.First(o => o.Operation == ops[i]);
+      }
+
+      /// <summary>
+      /// A copy of a_input evaluated by the operations in turn: each gets its resolver on the copy
+      /// and evaluates (or, with a_markChanges, marks) the object at its path.
+      /// </summary>
       public SchemaSpec EvalSchema(bool a_markChanges, SchemaSpec a_input, List<SchemaError> a_errors, bool a_isRunning, CancellationToken a_cancel)
-         => throw new NotImplementedException();
+      {
+         var schema = a_input.EntryRecord.WrapInNewSchema();
+         DeeplyPreparingToRun = a_isRunning;
+         foreach (var entry in m_operations)
+         {
+            a_cancel.ThrowIfCancellationRequested();
+            var op = entry.Operation;
+            op.MapInPlace = this;
+            op.SchemaPath = entry.Path;
+            op.m_schemaPathResolver = schema.EntryRecord.TryResolvePath(entry.Path);
+            var target = op.m_schemaPathResolver?.Target;
+            if (target == null)
+               a_errors.Add(new SchemaError(entry.Path, "The mapping's path leads nowhere", ErrorStatus.Error));
+            if (a_markChanges)
+               op.MarkChangesCore(schema, target);
+            else
+               op.EvalSchemaCore(schema, target, a_errors);
+         }
+         foreach (var extension in m_extensions)
+            extension.AfterSchemaMap(schema.EntryRecord);
+         OutputSchemaRt = schema.EntryRecord;
+         return schema;
+      }
 
-      public void Forget2DOutputInRt() => throw new NotImplementedException();
+      /// <summary>Nothing to forget: the stand-in's schemas have no second dimension.</summary>
+      public void Forget2DOutputInRt()
+      {
+      }
 
-      /// <summary>The thread's input record mapped, or null after a mapping error.</summary>
-      public DataRecord EvalData(IMappingThreadData a_threadData) => throw new NotImplementedException();
+      /// <summary>
+      /// The thread's input record mapped: given the output schema, then changed by the operations
+      /// in turn; null after a mapping error, which is then the thread's one error.
+      /// </summary>
+      public DataRecord EvalData(IMappingThreadData a_threadData)
+      {
+         a_threadData.Errors.Clear();
+         a_threadData.InputRecord.ForceSetSchema(OutputSchemaRt);
+         try
+         {
+            foreach (var entry in m_operations)
+               entry.Operation.EvalRecord(a_threadData.SmipRunner);
+         }
+         catch (Exception e)
+         {
+            a_threadData.Errors.Add((e as DescribedException)?.Error
+               ?? new ErrorDescr(MappingError) { Message = e.Message, Category = ErrorCategory.Technical, Exception = e.ToString() });
+            return null;
+         }
+         return a_threadData.InputRecord;
+      }
 
-      public SchemaMapInPlace Clone() => throw new NotImplementedException();
+      public SchemaMapInPlace Clone()
+      {
+         var clone = (SchemaMapInPlace)MemberwiseClone();
+         clone.m_operations = m_operations.Select(o => new MapOperation { Path = o.Path, Operation = o.Operation.Clone() }).ToList();
+         clone.m_extensions = m_extensions.Select(x => x.Clone(clone)).ToList();
+         return clone;
+      }
+
+      /// <summary>An operation of the mapping and the path of its record, as the mapping's XML keeps them.</summary>
+      public class MapOperation
+      {
+         [XmlAttribute]
+         public string Path { get; set; }
+
+         public SimpleSchemaOperation Operation { get; set; }
+      }
 
       /// <summary>The data of the thread that a mapping runs records on (a block's runner).</summary>
       public interface IMappingThreadData
@@ -76,6 +173,8 @@ namespace VTS2.Base.Data.Map
          private readonly IMappingThreadData m_threadData;
          private readonly Action<ValidationMsg> m_onValidationError;
          private readonly IDictionary<string, object> m_dictRepo;
+         private readonly List<ISmipRunnerExtension> m_extensions;
+         private readonly Dictionary<SimpleSchemaOperation, IRollbackData> m_rollbackData = new Dictionary<SimpleSchemaOperation, IRollbackData>();
 
          public Runner(SchemaMapInPlace a_map, IMappingThreadData a_threadData, Action<ValidationMsg> a_onValidationError, IDictionary<string, object> a_dictRepo)
          {
@@ -83,6 +182,7 @@ namespace VTS2.Base.Data.Map
             m_threadData = a_threadData;
             m_onValidationError = a_onValidationError;
             m_dictRepo = a_dictRepo;
+            m_extensions = a_map.m_extensions.Select(x => x.CreateRunner(this)).ToList();
          }
 
          public DataRecord InputRecord
@@ -91,8 +191,13 @@ namespace VTS2.Base.Data.Map
             set => m_threadData.InputRecord = value;
          }
 
-         /// <summary>What a_operation's CreateRunner made for this thread.</summary>
-         public T GetRollbackData<T>(SimpleSchemaOperation a_operation) where T : IRollbackData => throw new NotImplementedException();
+         /// <summary>What a_operation's CreateRunner made for this thread, made when first asked for.</summary>
+         public T GetRollbackData<T>(SimpleSchemaOperation a_operation) where T : IRollbackData
+         {
+            if (!m_rollbackData.TryGetValue(a_operation, out var data))
+               m_rollbackData[a_operation] = data = a_operation.CreateRunner(this);
+            return (T)data;
+         }
       }
    }
 
@@ -126,6 +231,17 @@ namespace VTS2.Base.Data.Map
    public enum MapInPlaceNodeState
    {
       Mappend
+   }
+
+   /// <summary>The mark of what a mapping did to a record or field.</summary>
+   public class AMapInPlaceInfo : AnnotationBase
+   {
+      public AMapInPlaceInfo(MapInPlaceNodeState a_state)
+      {
+         State = a_state;
+      }
+
+      public MapInPlaceNodeState State { get; }
    }
 
    public static class SchemaMerger
@@ -188,16 +304,20 @@ namespace VTS2.Base.Data.Map.Operations
 
       protected internal abstract void EvalSchemaCore(SchemaSpec a_schema, BaseSchemaObject a_schemaObject, List<SchemaError> a_errors);
 
-      protected internal virtual void MarkChangesCore(SchemaSpec a_schema, BaseSchemaObject a_object) => throw new NotImplementedException();
+      /// <summary>The mark pass: an operation marks what it changes; the base marks nothing.</summary>
+      protected internal virtual void MarkChangesCore(SchemaSpec a_schema, BaseSchemaObject a_object)
+      {
+      }
 
       public abstract void EvalRecord(SchemaMapInPlace.Runner a_runner);
 
       public abstract SchemaMapInPlace.IRollbackData CreateRunner(SchemaMapInPlace.Runner a_runner);
 
-      protected void AddMapInPlaceInfo(BaseSchemaObject a_object, MapInPlaceNodeState a_state) => throw new NotImplementedException();
+      /// <summary>Marks a_object with what the mapping did to it.</summary>
+      protected void AddMapInPlaceInfo(BaseSchemaObject a_object, MapInPlaceNodeState a_state) => a_object.SetAnnotation(new AMapInPlaceInfo(a_state));
 
-      /// <summary>The records of the runner's input record at m_resolver.</summary>
-      protected IReadOnlyList<DataRecord> GetRecords(SchemaMapInPlace.Runner a_runner, bool a_create) => throw new NotImplementedException();
+      /// <summary>The records of the runner's input record at m_resolver (a_create, making missing ones, is not needed by the callers).</summary>
+      protected IReadOnlyList<DataRecord> GetRecords(SchemaMapInPlace.Runner a_runner, bool a_create) => a_runner.InputRecord.ResolveRecords(m_resolver);
 
       protected void OnModified(ModificationArgs a_args) => Modified?.Invoke(this, a_args);
 
@@ -216,7 +336,13 @@ namespace VTS2.Base.Data.Map.Operations
       /// <summary>Moves the operations of type T before the others; says whether it moved any.</summary>
       public static bool MoveAddResolveOpsUp<T>(bool a_isAdding, SchemaMapInPlace a_map, RecordSpec a_opSchema, List<SimpleSchemaOperation> a_affectedOps)
          where T : SimpleSchemaOperation
-         => throw new NotImplementedException();
+      {
+         var moved = a_affectedOps.OfType<T>().Concat(a_affectedOps.Where(o => !(o is T))).ToList<SimpleSchemaOperation>();
+         bool changed = !moved.SequenceEqual(a_affectedOps);
+         a_affectedOps.Clear();
+         a_affectedOps.AddRange(moved);
+         return changed;
+      }
    }
 
    /// <summary>The host version from which a setting is offered.</summary>
