@@ -4,6 +4,11 @@ using System.IO;
 using System.Text;
 using BaseLib;
 using VTS2.Profiles.VersionServer.Common;
+using Xunit;
+
+// The profiles keep their registrations in the host's one container, as in a host process, so the
+// tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests.VersionServer
 {
