@@ -22,7 +22,8 @@ namespace RentaRel.VersionServer.Query.Filtering
          _filters = a_filters;
       }
 
-      public Filter And(params Filter[] a_filters) => new AndFilter(_filters.Concat(a_filters).ToArray());
+      /// <summary>Items that match this filter and any one of a_alternatives.</summary>
+      public Filter And(params Filter[] a_alternatives) => new AndFilter(_filters.Concat(new[] { new OrFilter(a_alternatives) }).ToArray());
 
       internal override bool Matches(VersionInfo a_version) => _filters.All(f => f.Matches(a_version));
    }

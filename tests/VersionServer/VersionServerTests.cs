@@ -157,11 +157,12 @@ namespace Tests.VersionServer
          Assert.False(Files.DirectoryExists(new Uri("vs:///v4/none/")));
          Write("/v4/a.txt", "a");
          Write("/v4/b.schema", "b");
+         Write("/v4/d.batch", "d");
          Files.Delete(Write("/v4/c.txt", "c"));
          Assert.Equal(new[] { "vs:///v4/sub/" }, Files.GetDirectories(new Uri("vs:///v4/")).Select(u => u.ToString()));
          Assert.Contains(new Uri("vs:///v4/"), Files.GetDirectories(new Uri("vs:///")));
-         Assert.Equal(new[] { "vs:///v4/a.txt", "vs:///v4/b.schema" }, Files.GetFiles(new Uri("vs:///v4/")).Select(u => u.ToString()).OrderBy(s => s));
-         Assert.Equal(new[] { "vs:///v4/b.schema" }, Files.GetFiles(new Uri("vs:///v4/"), "schema").Select(u => u.ToString()));
+         Assert.Equal(new[] { "vs:///v4/a.txt", "vs:///v4/b.schema", "vs:///v4/d.batch" }, Files.GetFiles(new Uri("vs:///v4/")).Select(u => u.ToString()).OrderBy(s => s));
+         Assert.Equal(new[] { "vs:///v4/a.txt", "vs:///v4/b.schema" }, Files.GetFiles(new Uri("vs:///v4/"), "schema", "txt").Select(u => u.ToString()).OrderBy(s => s));
       }
 
       [Fact]
