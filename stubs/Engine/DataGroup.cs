@@ -63,6 +63,9 @@ namespace VSoft.Algorithms.Engine
             _values[a_field] = ToKind(a_value, kind);
       }
 
+      /// <summary>Whether the field holds the value that a_text gives in the field's type; a null a_text means unset.</summary>
+      internal bool Holds(string a_field, string a_text) => Equals(Get(a_field), a_text == null ? null : ToKind(a_text, Kind(a_field)));
+
       /// <summary>The first instance down a group path; a missing one is made when a_create, else null.</summary>
       internal DataGroup Find(string[] a_path, bool a_create)
       {

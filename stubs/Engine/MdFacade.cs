@@ -81,7 +81,7 @@ namespace VSoft.Algorithms.Engine
       }
 
       private Rule Match(DataGroup a_dane) =>
-         Model(_id).Rules.FirstOrDefault(r => r.Whens.All(w => a_dane.Find(w.Groups, false)?.GetStringValue(w.Field) == w.Value));
+         Model(_id).Rules.FirstOrDefault(r => r.Whens.All(w => a_dane.Find(w.Groups, false)?.Holds(w.Field, w.Value) ?? w.Value == null));
 
       private MdModel Model(Guid a_id)
       {

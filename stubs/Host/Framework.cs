@@ -101,27 +101,16 @@ namespace RentaRel.Framework.Data
    {
    }
 
-   /// <summary>Keeps one data context a thread; nested scopes continue the open one.</summary>
+   /// <summary>The data contexts of the version server; a scope continues the open one, if any.</summary>
    public class SimpleDataContextManager : IDataContextManager
    {
-      [ThreadStatic]
-      private static int _depth;
+      public static IDisposable ContinueScoped() => new Scope();
 
-      public static IDisposable ContinueScoped()
-      {
-         _depth++;
-         return new Scope();
-      }
-
+      /// <summary>A scope of the one data context that this stand-in has: nothing to open or close.</summary>
       private class Scope : IDisposable
       {
-         private bool _disposed;
-
          public void Dispose()
          {
-            if (_disposed) return;
-            _disposed = true;
-            _depth--;
          }
       }
    }

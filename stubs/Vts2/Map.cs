@@ -27,7 +27,6 @@ namespace VTS2.Base.Data.Map
 
       public SchemaMapInPlace(SchemaSpec a_schema)
       {
-         Schema = a_schema;
          m_extensions = GlobalExtensions.Select(f => f.Create(this)).ToList();
       }
 
@@ -41,7 +40,6 @@ namespace VTS2.Base.Data.Map
       public static Type[] OperationTypes => GlobalExtensions.Select(f => f.GetType().Assembly).Distinct().SelectMany(a => a.GetTypes())
          .Where(t => typeof(SimpleSchemaOperation).IsAssignableFrom(t) && !t.IsAbstract).ToArray();
 
-      public SchemaSpec Schema { get; }
       public bool GreedyValidation { get; set; }
       public string Name { get; set; }
       public string ConversionPolicyName { get; set; }
@@ -158,31 +156,21 @@ namespace VTS2.Base.Data.Map
       {
          protected IRollbackData(Runner a_smipRunner, SimpleSchemaOperation a_operation)
          {
-            SmipRunner = a_smipRunner;
             Operation = a_operation;
          }
 
-         public Runner SmipRunner { get; }
          public SimpleSchemaOperation Operation { get; }
       }
 
       /// <summary>Runs the mapping on one thread's records.</summary>
       public class Runner
       {
-         private readonly SchemaMapInPlace m_map;
          private readonly IMappingThreadData m_threadData;
-         private readonly Action<ValidationMsg> m_onValidationError;
-         private readonly IDictionary<string, object> m_dictRepo;
-         private readonly List<ISmipRunnerExtension> m_extensions;
          private readonly Dictionary<SimpleSchemaOperation, IRollbackData> m_rollbackData = new Dictionary<SimpleSchemaOperation, IRollbackData>();
 
          public Runner(SchemaMapInPlace a_map, IMappingThreadData a_threadData, Action<ValidationMsg> a_onValidationError, IDictionary<string, object> a_dictRepo)
          {
-            m_map = a_map;
             m_threadData = a_threadData;
-            m_onValidationError = a_onValidationError;
-            m_dictRepo = a_dictRepo;
-            m_extensions = a_map.m_extensions.Select(x => x.CreateRunner(this)).ToList();
          }
 
          public DataRecord InputRecord
@@ -209,8 +197,6 @@ namespace VTS2.Base.Data.Map
    /// <summary>An extension of one mapping, made by a factory of SchemaMapInPlace.GlobalExtensions.</summary>
    public interface ISmipExtension
    {
-      ISmipExtensionFactory Factory { get; }
-      ISmipRunnerExtension CreateRunner(SchemaMapInPlace.Runner a_runner);
       void AfterSchemaMap(RecordSpec a_record);
       ISmipExtension Clone(SchemaMapInPlace a_newMap);
 
@@ -351,10 +337,7 @@ namespace VTS2.Base.Data.Map.Operations
    {
       public EnabledFromVersionAttribute(string a_version)
       {
-         Version = a_version;
       }
-
-      public string Version { get; }
    }
 }
 

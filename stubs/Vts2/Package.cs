@@ -87,16 +87,19 @@ namespace VTS2.Core.Blocks
       }
 
       /// <summary>
-      /// Runs the package on one thread: validates it running, prepares each block and its runner
-      /// (filling the runner's IBlockLinkRunner fields named after the block's ports), then calls
-      /// the blocks whose outputs lead nowhere until each says its input has ended.
+      /// Runs the package on one thread: validates it running (a package with errors does not run),
+      /// prepares each block and its runner (filling the runner's IBlockLinkRunner fields named after
+      /// the block's ports), then calls the blocks whose outputs lead nowhere until each says its
+      /// input has ended.
       /// </summary>
       public void Run()
       {
          IsRunning = true;
          try
          {
-            Validate();
+            var errors = Validate().Where(m => m.Status == ErrorStatus.Error).Select(m => m.Message).ToList();
+            if (errors.Count > 0)
+               throw new InvalidOperationException("The package has errors: " + string.Join("; ", errors));
             var context = new RuntimeThreadContext();
             foreach (var block in Blocks)
             {
