@@ -50,8 +50,8 @@ namespace VTS2.Profiles.VersionServer
          string str = Uri.UnescapeDataString(aPath.Query).Remove(0, 1);
          if (str.StartsWith(VersionTagDate.TAG))
             return VersionTagDate.Create(str.Remove(0, VersionTagDate.TAG.Length));
-         // A query that does not start with the date tag is rejected. A date-tag query with a
-         // malformed date instead returns null from VersionTagDate.Create.
+         // A query that does not start with the date tag is rejected, and so is a date-tag query
+         // with a malformed date, by VersionTagDate.Create.
          throw new ArgumentException("Błędny tag: " + str);
       }
 
@@ -82,7 +82,7 @@ namespace VTS2.Profiles.VersionServer
             // because the provider is null.
             if (DateTime.TryParseExact(aVersion, FORMAT, null, DateTimeStyles.None, out result))
                return new VersionTagDate(result);
-            return null;
+            throw new ArgumentException("Błędny tag: " + TAG + aVersion);
          }
 
          public VersionTagDate(DateTime aDate)

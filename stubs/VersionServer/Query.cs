@@ -22,8 +22,7 @@ namespace RentaRel.VersionServer.Query.Filtering
          _filters = a_filters;
       }
 
-      /// <summary>Items that match this filter and any one of a_alternatives.</summary>
-      public Filter And(params Filter[] a_alternatives) => new AndFilter(_filters.Concat(new[] { new OrFilter(a_alternatives) }).ToArray());
+      public Filter And(params Filter[] a_filters) => new AndFilter(_filters.Concat(a_filters).ToArray());
 
       internal override bool Matches(VersionInfo a_version) => _filters.All(f => f.Matches(a_version));
    }

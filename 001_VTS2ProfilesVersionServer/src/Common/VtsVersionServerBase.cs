@@ -576,7 +576,7 @@ namespace VTS2.Profiles.VersionServer.Common
             {
                 var typeFilter = a_typesNoDot.Select(t => new TypeFilter(t)).ToArray();
                 var af = new AndFilter(parentFilter);
-                F = af.And(typeFilter);
+                F = af.And(new OrFilter(typeFilter));
             }
             var ret = GetVersionServer()
                 .GetVersions(F)
