@@ -20,8 +20,8 @@ namespace VTS2.Base.Data.Types
 
       public Type DotNetType { get; }
 
-      /// <summary>How a value of a_source's type goes into a field of this type; string.Empty when it cannot.</summary>
-      public string IsAssignableFrom(Vts2Type a_source) => a_source?.DotNetType == DotNetType ? "as " + DotNetType.Name : string.Empty;
+      /// <summary>Why a value of a_source's type cannot go into a field of this type; string.Empty when it can.</summary>
+      public string IsAssignableFrom(Vts2Type a_source) => a_source?.DotNetType == DotNetType ? string.Empty : $"{a_source} is not {this}";
 
       /// <summary>
       /// a_value as a value of this type: text is parsed in the invariant culture (blank text is

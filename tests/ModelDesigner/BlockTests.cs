@@ -81,7 +81,7 @@ namespace Tests.ModelDesigner
 
          s.Md.AddInOutXml = true;
          Assert.True(s.Package.IsModified);
-         Assert.Equal(new[] { "Xml_Input", "Xml_Input", "Xml_Output" }, s.Md.Output_GetRecordSchema().Root.Fields.Select(f => f.Name));
+         Assert.Equal(new[] { "Xml_Input", "Xml_Input1", "Xml_Output" }, s.Md.Output_GetRecordSchema().Root.Fields.Select(f => f.Name));
 
          // The error output: error fields, then the input's records and the model's merged.
          var error = s.Md.ErrorOutput_GetRecordSchema().Root;
@@ -169,6 +169,12 @@ namespace Tests.ModelDesigner
          Assert.Equal(new object[] { 10m, 2.5m }, records.Select(r => Get(r, "wynik\\rabat")));
          Assert.Contains("<kategoria>B</kategoria>", (string)Get(records[1], "Xml_Input"));
 
+         // A block whose model cannot be loaded now says so and keeps the schema that it cached.
+         var gone = Package.Load(xml.Replace(m_model.ToString(), Guid.NewGuid().ToString()), typeof(ModelDesignerBlock));
+         gone.Validate();
+         Assert.Contains(Errors(gone.Blocks[1]), m => m.StartsWith("Błąd pobierania schematu wejściowego modelu"));
+         Assert.NotNull(((ModelDesignerBlock)gone.Blocks[1]).Output_GetRecordSchema().Root.ChildRecords["wynik"]);
+
          // A block of an old file keeps its version only in the ModelVersion element.
          var old = Package.Load(Regex.Replace(xml, " Current\\w+=\"[^\"]*\"", ""), typeof(ModelDesignerBlock));
          var md = (ModelDesignerBlock)old.Blocks[1];
@@ -191,8 +197,8 @@ namespace Tests.ModelDesigner
          Assert.Null(s.Md.GetRuntimeSchemeChanges(md));
          md.AddInOutXml = true;
          copy.Validate();
-         Assert.Equal(new[] { "+\\Xml_Input", "+\\Xml_Input", "+\\Xml_Output" }, s.Md.GetRuntimeSchemeChanges(md).Select(c => c.ToString()));
-         Assert.Equal(new[] { "-\\Xml_Input", "-\\Xml_Input", "-\\Xml_Output" }, md.GetRuntimeSchemeChanges(s.Md).Select(c => c.ToString()));
+         Assert.Equal(new[] { "+\\Xml_Input", "+\\Xml_Input1", "+\\Xml_Output" }, s.Md.GetRuntimeSchemeChanges(md).Select(c => c.ToString()));
+         Assert.Equal(new[] { "-\\Xml_Input", "-\\Xml_Input1", "-\\Xml_Output" }, md.GetRuntimeSchemeChanges(s.Md).Select(c => c.ToString()));
          Assert.False(s.Package.IsModified);
          s.Md.RefreshSchemeFromRuntime(md);
          Assert.True(s.Package.IsModified);

@@ -131,16 +131,18 @@ namespace Tests.ModelDesigner
       {
          var id = Model("types", "<input>" + Xsd(
             Field("kiedy", "xs:dateTime") + Field("dzien", "xs:date") + Field("kwota", "xs:decimal") + Field("vip", "xs:boolean") +
-            Field("nazwa", "xs:string") + Field("id", "guid") +
+            Field("nazwa", "xs:string") + Field("id", "guid") + Field("ile", "xs:int") + Field("waga", "xs:double") +
             "<xs:element name='ref'><xs:simpleType><xs:restriction base='guid'><xs:maxLength value='36'/></xs:restriction></xs:simpleType></xs:element>" +
-            Group("klient", Group("adres", Field("miasto", "xs:string")) + Group("konto", Field("saldo", "xs:decimal"), " maxOccurs='unbounded'"))) +
+            Group("klient", Group("adres", Field("miasto", "xs:string")) + Group("konto", Field("saldo", "xs:decimal"), " maxOccurs='unbounded'")) +
+            "<xs:element name='kontakt'><xs:complexType><xs:choice>" + Field("tel", "xs:string") + Field("mail", "xs:string") + "</xs:choice></xs:complexType></xs:element>" +
+            "<xs:element name='znacznik'><xs:complexType/></xs:element>") +
             "</input>" + Output);
 
          var wrapper = new VmdElementWrapper(id);
          var msgs = new List<ValidationMsg>();
          Assert.True(wrapper.Load(true, msgs.Add));
          Assert.Empty(msgs);
-         Assert.Equal("dane!{kiedy:dateTime,dzien:date,kwota:decimal,vip:boolean,nazwa:string,id:guid,ref:guid,klient{adres{miasto:string},konto*{saldo:decimal}}}",
+         Assert.Equal("dane!{kiedy:dateTime,dzien:date,kwota:decimal,vip:boolean,nazwa:string,id:guid,ile:decimal,waga:decimal,ref:guid,klient{adres{miasto:string},konto*{saldo:decimal}},kontakt{tel:string,mail:string},znacznik{}}",
             Shape(wrapper.inputSchema.RootRecord));
          Assert.Equal("dane!{wynik{rabat:decimal,uwagi:string=Uwagi do rabatu}}", Shape(wrapper.outSchema.RootRecord));
          Assert.Equal("uwagi", Internal<Dictionary<SchemaPath, Dictionary<string, string>>>(wrapper, "_dicUnnamedFields")["\\wynik"]["Uwagi do rabatu"]);

@@ -64,15 +64,15 @@ namespace Tests.ModelDesigner
       }
 
       /// <summary>
-      /// A package: a source of one zamowienie a row (category, or category/model id), a block of
-      /// model Tier at a_path whose mapping has a_op on a_path, and a collector.
+      /// A package: a source of one zamowienie a row (category, or category/model id; several split
+      /// by ';'), a block of model Tier at a_path whose mapping has a_op on a_path, and a collector.
       /// </summary>
       private static (Package, ModelDesignerBlock, RecordCollector) Build(string a_path, CallModelDesignerOp a_op, bool a_withId, params string[] a_rows)
       {
          var package = new Package();
          var source = package.Add(new RecordSource { Name = "src", Schema = Input(a_withId) });
-         source.Rows.AddRange(a_rows.Select(r => r.Split('/')).Select(r =>
-            $"<dane><zamowienie><klient kategoria='{r[0]}' kwota='100'{(r.Length > 1 ? $" DecisionTableId='{r[1]}'" : "")}/></zamowienie></dane>"));
+         source.Rows.AddRange(a_rows.Select(row => "<dane>" + string.Concat(row.Split(';').Select(z => z.Split('/')).Select(r =>
+            $"<zamowienie><klient kategoria='{r[0]}' kwota='100'{(r.Length > 1 ? $" DecisionTableId='{r[1]}'" : "")}/></zamowienie>")) + "</dane>"));
          var md = package.Add(new ModelDesignerBlock { Name = "md", ModelVerisionForDisplay = new VersionId(Tier), RootPathXml = a_path });
          md.MapInPlace.AddOperation(a_path, a_op);
          var sink = package.Add(new RecordCollector { Name = "sink" });
@@ -118,21 +118,35 @@ namespace Tests.ModelDesigner
       }
 
       [Fact]
-      public void M5_DynamicPicksTheModelByEachRecordsIdAndReportsAnUnknownOne()
+      public void M5_DynamicPicksTheModelByEachRecordsIdAndAnUnknownOneFailsItsRecordAlone()
       {
          var op = Op(Discount);
          op.Dynamic = true;
          // The model's inputs are found by name in the record and the records above it.
          var unknown = Guid.NewGuid();
-         var (package, md, sink) = Build("\\zamowienie\\klient", op, true, "A/" + Discount, "A/" + unknown, "A/" + Premium);
+         var (package, md, sink) = Build("\\zamowienie\\klient", op, true, "A/" + Discount, "A/" + unknown + ";A/" + Premium);
          package.Run();
-         Assert.Equal(new object[] { 10m, 20m }, Values(sink, "zamowienie\\klient\\wynik\\rabat"));
-         Assert.Equal("Version does not exist: " + unknown, Assert.Single(Assert.Single(md.RecordErrors).Errors).Message);
+         Assert.Equal(new object[] { 10m, null }, Values(sink, "zamowienie\\klient\\wynik\\rabat"));
+         var second = sink.Records[1].ResolveRecords(((RecordSpec)sink.Records[1].RecordSpec).TryResolvePath("zamowienie"));
+         Assert.Equal(new object[] { null, 20m }, second.Select(z => Value(z, "klient\\wynik\\rabat")));
 
          // Without the id field the schema is refused.
          (package, md, _) = Build("\\zamowienie\\klient", op, false);
          package.Validate();
          Assert.Contains(md.ValidationErrors, e => e.Status == ErrorStatus.Error && e.Message.Contains("DecisionTableId"));
+      }
+
+      [Fact]
+      public void M5_TheSingleResultGoesIntoAFieldOfItsType()
+      {
+         var op = Op(Discount);
+         op.Dynamic = true;
+         var (package, md, sink) = Build("\\zamowienie\\klient\\kwota", op, true, "A/" + Discount);
+         md.ModelVerisionForDisplay = new VersionId(Discount);
+         md.RootPathXml = "\\zamowienie";
+         package.Run();
+         Assert.DoesNotContain(md.ValidationErrors, m => m.Status == ErrorStatus.Error);
+         Assert.Equal(new object[] { 10m }, Values(sink, "zamowienie\\klient\\kwota"));
       }
 
       [Fact]
@@ -143,7 +157,7 @@ namespace Tests.ModelDesigner
          op.AddInOutXml = true;
          var (package, md, sink) = Build("\\zamowienie", op, false, "A", "B");
          package.Run();
-         Assert.Equal(new[] { "Xml_Input", "Punkty", "Xml_Input", "Xml_Output" }, sink.Input.GetRecordSchema().Root.ChildRecords["zamowienie"].Fields.Select(f => f.Name));
+         Assert.Equal(new[] { "Xml_Input", "Punkty", "Xml_Input1", "Xml_Output" }, sink.Input.GetRecordSchema().Root.ChildRecords["zamowienie"].Fields.Select(f => f.Name));
          Assert.Equal(new object[] { 5m, null }, Values(sink, "zamowienie\\Punkty"));
          Assert.Contains("<kategoria>A</kategoria>", (string)Value(sink.Records[0], "zamowienie\\Xml_Input"));
          Assert.Contains("<rabat>10</rabat>", (string)Value(sink.Records[0], "zamowienie\\Xml_Output"));
@@ -199,10 +213,21 @@ namespace Tests.ModelDesigner
 
          // The required schema comes from the operation that the annotation is bound to by evaluation.
          Assert.Null(annotation.GetReqSchema(null, null));
-         Build("\\zamowienie", new CallModelDesignerOp { VmdInfo = annotation }, false).Item1.Validate();
+         var op = new CallModelDesignerOp { VmdInfo = annotation };
+         var package = Build("\\zamowienie", op, false).Item1;
+         package.Validate();
          var required = (RSCSimple)annotation.GetReqSchema(null, null);
          Assert.Equal("dane", required.Root.Name);
          Assert.NotNull(required.Root.ChildRecords["klient"]);
+
+         // However often it is evaluated, the operation tells once of a change of its annotation, and not of one it let go.
+         package.Validate();
+         var modified = 0;
+         op.Modified += (_, _) => modified++;
+         annotation.AddInOutXml = true;
+         op.VmdInfo = new ACallModelDesigner();
+         annotation.AddInOutXml = false;
+         Assert.Equal(1, modified);
       }
    }
 }

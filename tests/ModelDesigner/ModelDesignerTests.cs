@@ -96,6 +96,18 @@ namespace Tests.ModelDesigner
       }
 
       [Fact]
+      public void ReferencesMergeByTheElementTheyNameAndOtherParticlesAreSkipped()
+      {
+         const string Refs = Head + "<xs:element name='dane'><xs:complexType><xs:sequence>{0}</xs:sequence></xs:complexType></xs:element><xs:element name='{1}' type='xs:string'/></xs:schema>";
+         var merged = XmlSchema.Read(new StringReader(XmlSchemaMerger.Merge(
+            string.Format(Refs, "<xs:element ref='a'/><xs:any/>", "a"),
+            string.Format(Refs, "<xs:element ref='b'/><xs:choice><xs:element name='c' type='xs:string'/></xs:choice>", "b"))), null);
+         var dane = merged.Items.OfType<XmlSchemaElement>().Single(e => e.Name == "dane");
+         var sequence = (XmlSchemaSequence)((XmlSchemaComplexType)dane.SchemaType).Particle;
+         Assert.Equal(new[] { "a", "b" }, sequence.Items.OfType<XmlSchemaElement>().Select(e => e.RefName.Name));
+      }
+
+      [Fact]
       public void EmptyTextChangesNothing()
       {
          Assert.Equal(XmlSchemaMerger.Merge(Output), XmlSchemaMerger.Merge("", Output));

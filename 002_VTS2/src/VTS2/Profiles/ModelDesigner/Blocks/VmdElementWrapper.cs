@@ -129,7 +129,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
       if (schemaElement==null)
         throw new InvalidOperationException(Resources.ModelDesignerBlock_GetSchema_NoRootElementNamed_Dane);
 
-      XmlSchemaSequence seq = (schemaElement.ElementSchemaType as XmlSchemaComplexType)?.ContentTypeParticle as XmlSchemaSequence;
+      XmlSchemaGroupBase seq = (schemaElement.ElementSchemaType as XmlSchemaComplexType)?.ContentTypeParticle as XmlSchemaGroupBase;
       if (seq!=null) {
         foreach (XmlSchemaObject so in seq.Items) {
           CreateSchema((XmlSchemaElement)so, vtsInputSchema, _dicUnnamedFields);
@@ -190,7 +190,8 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
         vType = Vts2DateTime.Sm_onlyInstance;
       else if (eType.TypeCode == XmlTypeCode.Date)
         vType = Vts2DateTime.Sm_dateOnly;
-      else if (eType.TypeCode == XmlTypeCode.Decimal)
+      else if (eType.TypeCode == XmlTypeCode.Decimal || eType.TypeCode == XmlTypeCode.Float || eType.TypeCode == XmlTypeCode.Double
+               || (eType.TypeCode >= XmlTypeCode.Integer && eType.TypeCode <= XmlTypeCode.PositiveInteger))
         vType = Vts2Decimal.Sm_unknownSizeType;
       else if (eType.TypeCode == XmlTypeCode.Boolean)
         vType = Vts2Boolean.Sm_onlyInstance;
@@ -228,9 +229,10 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
       }
       else {
         recSpec?.AddChild(newRec);
-        if (schemaElement.ElementSchemaType is XmlSchemaComplexType complexType) {
-          // Any complex type is walked as a sequence of child elements.
-          foreach (XmlSchemaObject so in (complexType.ContentTypeParticle as XmlSchemaSequence).Items) {
+        if (schemaElement.ElementSchemaType is XmlSchemaComplexType complexType && complexType.ContentTypeParticle is XmlSchemaGroupBase group) {
+          // A complex type's sequence, choice or all is walked as its child elements; empty content
+          // adds none.
+          foreach (XmlSchemaObject so in group.Items) {
             CreateSchema((XmlSchemaElement)so, newRec, dicUnnamedFields);
           }
         }

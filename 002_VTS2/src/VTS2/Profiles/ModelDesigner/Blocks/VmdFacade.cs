@@ -154,9 +154,9 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             // if subtree and vmd-input-branch exists decide if childrec or field, currently it's either/or
             if (isSubtree && vmdMountField == null)
             {
-                // The model's own output root is used when there is one. Otherwise the merged
-                // deserialized schema is used.
-                resultRec.AddMissingChildren(VmdOutputSchema.RootRecord??schemaForOutput, true, true);
+                // The model's own output root is used when there is one. Otherwise, as for a block
+                // whose model cannot be loaded now, the merged deserialized schema is used.
+                resultRec.AddMissingChildren(VmdOutputSchema?.RootRecord??schemaForOutput, true, true);
             }
 
             // only flat fields - they are also added to missing childrecs further
@@ -171,11 +171,11 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
 
             if (AddInOutXml)
             {
-                // These names are made unique against the model's output fields, not the mount
-                // record. If the model already has "Xml_Input", this field gets the next free
-                // name.
-                _xmlOutIn = resultRec.AddChild(new FieldSpec(name: _XML_FLD_IN.NextUniqName((FieldSpec f) => f.Name, schemaForOutput.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
-                _xmlOut = resultRec.AddChild(new FieldSpec(name: _XML_FLD_OUT.NextUniqName((FieldSpec f) => f.Name, schemaForOutput.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
+                // These names are made unique against the result record, which already holds the
+                // model's output fields and the input XML field. If it has "Xml_Input", this field
+                // gets the next free name.
+                _xmlOutIn = resultRec.AddChild(new FieldSpec(name: _XML_FLD_IN.NextUniqName((FieldSpec f) => f.Name, resultRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
+                _xmlOut = resultRec.AddChild(new FieldSpec(name: _XML_FLD_OUT.NextUniqName((FieldSpec f) => f.Name, resultRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
             }
             // Recursion starts at resultRec, so only the hierarchy reachable from it is marked
             // runtime.
@@ -195,7 +195,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                     a_error(new ValidationMsg(ErrorStatus.Error, "Cannot put result into a single field, selected algorithm/table has more than one scalar result."));
                 }
                 else if (!(vmdMountField.Type is Vts2String) &&
-                    string.Empty == vmdMountField.Type.IsAssignableFrom(SingleOutputMdField.Type))
+                    string.Empty != vmdMountField.Type.IsAssignableFrom(SingleOutputMdField.Type))
                 {
                     a_error(new ValidationMsg(ErrorStatus.Error, $"Cannot put result of type {SingleOutputMdField.Type} into selected target field of type {vmdMountField}"));
                 }
@@ -265,10 +265,11 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             ret.m_schemaAfterMIP = null;
             ret.VmdInputSchema = null;
             ret.CachedFullSchema = null;
-            // The clone gets a selector dated now, and its cached schema and input schema are
-            // cleared, so it loads its version again. Other references, _dynamicWrappers among
-            // them, are shared with the source by MemberwiseClone.
-            ret._versionSelector = new VXV.Algorithms.Selectors.DateVersionSelector(DateTime.Now);
+            // The clone gets a selector dated at the application's now, as a new facade does, and
+            // its cached schema and input schema are cleared, so it loads its version again. Other
+            // references, _dynamicWrappers among them, are shared with the source by
+            // MemberwiseClone.
+            ret._versionSelector = new VXV.Algorithms.Selectors.DateVersionSelector(vsd.DateTimeAppNow);
             return ret;
         }
 

@@ -426,14 +426,28 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             VmdFacadeRt runnable = (VmdFacadeRt)_dynamicRunners[id];
             if (runnable == null)
             {
-                _dynamicRunners[id] = runnable = new VmdFacadeRt(this, Parent.GetDynamicWrapper(id, OnModelLoadError));
+                try
+                {
+                    _dynamicRunners[id] = runnable = new VmdFacadeRt(this, Parent.GetDynamicWrapper(id, OnModelLoadError));
+                }
+                catch (Exception e)
+                {
+                    // A model that fails to load fails this record only, as a failed run does.
+                    OnError?.Invoke(a_modelInputRec, new ErrorDescr(ErrorCodes.ModelDesignerBlock_ModelException)
+                    {
+                        Category = ErrorCategory.Business,
+                        Message = Resources.ThreadData_RunMD_Błąd_w_wywołaniu_Model_Designera__ + e.Message,
+                        Exception = e.ToString()
+                    });
+                    return;
+                }
             }
             runnable.RunVmd(a_modelInputRec, a_mdResults);
         }
 
         /// <summary>
         /// Only failed load messages abort, and the exception is caught and reported per record by
-        /// RunVmd.
+        /// RunDynamic.
         /// </summary>
         private void OnModelLoadError(ValidationMsg obj)
         {

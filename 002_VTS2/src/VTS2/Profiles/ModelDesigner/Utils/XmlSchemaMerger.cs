@@ -164,8 +164,9 @@ namespace VTS2.Profiles.ModelDesigner.Utils
 		}
 
 		/// <summary>
-		/// Adds to the second sequence every element of the first that it lacks by name; existing
-		/// elements are never replaced.
+		/// Adds to the second sequence every element of the first that it lacks by qualified name,
+		/// the referenced one for a reference; existing elements are never replaced, and other
+		/// particles are left out.
 		/// </summary>
 		private void MergeSchemaSequences( XmlSchemaSequence firstSequence, XmlSchemaSequence secondSequence )
 		{
@@ -174,11 +175,11 @@ namespace VTS2.Profiles.ModelDesigner.Utils
 				return;
 			}
 
-			foreach( XmlSchemaElement firstElement in firstSequence.Items )
+			foreach( XmlSchemaElement firstElement in firstSequence.Items.OfType<XmlSchemaElement>() )
 			{
 				XmlSchemaElement secondElement =
-					secondSequence.Items.Cast<XmlSchemaElement>()
-								  .FirstOrDefault( st => firstElement.Name == st.Name );
+					secondSequence.Items.OfType<XmlSchemaElement>()
+								  .FirstOrDefault( st => firstElement.QualifiedName == st.QualifiedName );
 
 				if( secondElement == null )
 				{

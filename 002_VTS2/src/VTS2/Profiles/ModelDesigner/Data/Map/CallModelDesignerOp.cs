@@ -38,11 +38,17 @@ namespace VTS2.Profiles.ModelDesigner.Data.Map
 			get => _vmdAnn;
 			set
 			{
+				// The annotation set before stops notifying this operation, so that setting one
+				// again keeps a single handler.
+				if (_vmdAnn != null)
+					_vmdAnn.Modified -= VmdInfo_Modified;
 				_vmdAnn = value;
 				if (_vmdAnn != null)
-					_vmdAnn.Modified += (a_sender, a_args) => OnModified( a_args);
+					_vmdAnn.Modified += VmdInfo_Modified;
 			}
 		}
+
+		private void VmdInfo_Modified(object a_sender, ModificationArgs a_args) => OnModified( a_args);
 
 		[Description("Algorithm/table can be selected dynamically at run-time by a GUID field, "
 			+ "input parameters are found by name going up in the data tree. "
