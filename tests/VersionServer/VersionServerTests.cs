@@ -121,6 +121,7 @@ namespace Tests.VersionServer
 
          Write("/v3/a.txt", "new");
          Assert.Equal("/v3/a", Vs.GetVersionInfo(vi.Id).FullPath);
+         Assert.Null(Vs.GetVersionInfo(Guid.NewGuid()));
          Assert.Equal("new", Vs.GetVersionContent(vi.Id, false));
          Assert.Equal("new", Vs.GetVersionContent(vi.Id, true));
          Assert.Throws<VersionNotExistsException>(() => Vs.GetVersionContent(Guid.NewGuid(), false));

@@ -709,8 +709,10 @@ namespace VTS2.Profiles.VersionServer.Common
         public virtual VersionInfo GetVersionInfo(Guid a_versionGuid)
         {
             var vi = (GetVersionServer()).GetVersion(a_versionGuid, LoadOptions.ObjectInfo);
-            // Every fetch by id refreshes the cache entry for that version's path.
-            CacheVersionInfo(vi);
+            // Every fetch by id refreshes the cache entry for that version's path; an unknown id
+            // gives null.
+            if (vi != null)
+                CacheVersionInfo(vi);
             return vi;
         }
 
