@@ -46,8 +46,7 @@ namespace VTS2.Profiles.VersionServer
                DateTime lastWriteTime = App.I.FileResolver.GetLastWriteTime(_uri);
                // Any difference counts as a change, including an earlier time, such as after a
                // restore.
-               if (DateTime.Compare(lastWriteTime, _lastWriteTime) !=
-                   0)
+               if (lastWriteTime != _lastWriteTime)
                {
                   _lastWriteTime = lastWriteTime;
                   // The stored time is updated even while events are disabled, so changes made in

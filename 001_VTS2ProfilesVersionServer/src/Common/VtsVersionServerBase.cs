@@ -297,7 +297,7 @@ namespace VTS2.Profiles.VersionServer.Common
 
         public virtual VersionInfo ResolveFile(Guid a_versionGuid)
         {
-            using (var t= new Stpwtch("ResolveFile(guid) " + a_versionGuid))
+            using (new Stpwtch("ResolveFile(guid) " + a_versionGuid))
                 return vsBrowser.GetVersions(
                 new VersionIdFilter(a_versionGuid),
                 LoadOptions.Static).FirstOrDefault();
@@ -569,17 +569,17 @@ namespace VTS2.Profiles.VersionServer.Common
         public virtual IEnumerable<Uri> GetFiles(Uri a_uri, params string[] a_typesNoDot)
         {
             var parentFilter = new ParentFilter(Uri.UnescapeDataString(a_uri.AbsolutePath.TrimEnd('/')));
-            Filter F;
+            Filter filter;
             if (a_typesNoDot.IsEmpty())
-                F = parentFilter;
+                filter = parentFilter;
             else
             {
                 var typeFilter = a_typesNoDot.Select(t => new TypeFilter(t)).ToArray();
                 var af = new AndFilter(parentFilter);
-                F = af.And(new OrFilter(typeFilter));
+                filter = af.And(new OrFilter(typeFilter));
             }
             var ret = GetVersionServer()
-                .GetVersions(F)
+                .GetVersions(filter)
                 .Where(version => !version.Deleted)
                 .Select(version => version.GetVersionServerUri())
                 .ToList();
@@ -708,7 +708,7 @@ namespace VTS2.Profiles.VersionServer.Common
 
         public virtual VersionInfo GetVersionInfo(Guid a_versionGuid)
         {
-            var vi = (GetVersionServer()).GetVersion(a_versionGuid, LoadOptions.ObjectInfo);
+            var vi = GetVersionServer().GetVersion(a_versionGuid, LoadOptions.ObjectInfo);
             // Every fetch by id refreshes the cache entry for that version's path; an unknown id
             // gives null.
             if (vi != null)
