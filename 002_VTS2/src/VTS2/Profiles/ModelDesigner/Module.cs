@@ -82,12 +82,12 @@ namespace VTS2.Profiles.ModelDesigner
 			List<string> paths = new List<string> { defaultPath };
 			foreach (string probingPath in probingPaths)
 			{
-				string path2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, probingPath, fileName);
-				if (File.Exists(path2))
+				string probedPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, probingPath, fileName);
+				if (File.Exists(probedPath))
 				{
-					return Assembly.LoadFrom(path2);
+					return Assembly.LoadFrom(probedPath);
 				}
-				paths.Add(path2);
+				paths.Add(probedPath);
 			}
 			throw new InvalidOperationException("Cannot find MD plugin assembly, searched paths: " + string.Join(", ", paths));
 		}
@@ -106,7 +106,7 @@ namespace VTS2.Profiles.ModelDesigner
 		{
 			// Matches on the simple type name only, so the first type with that name in any
 			// namespace wins.
-			Type type = assembly.GetTypes().FirstOrDefault((Type a_type) => a_type.Name == typeName);
+			Type type = assembly.GetTypes().FirstOrDefault(a_type => a_type.Name == typeName);
 			if (type != null)
 			{
 				return type;

@@ -51,11 +51,11 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
         }
 
         inputSchema = new SchemaSpec();
-        inputSchema.RootRecord = DeserializeXmlSchema(inputSchemaText, (_, _a) => a_msg(new ValidationMsg(ErrorStatus.ERROR, _a.Message)));
+        inputSchema.RootRecord = DeserializeXmlSchema(inputSchemaText, (_, args) => a_msg(new ValidationMsg(ErrorStatus.ERROR, args.Message)));
         AddDescriptions(inputSchema.RootRecord, Resources.ModelDesignerBlock_ForceGetModelInputSchema_Wejście_MD__);
 
         outSchema = new SchemaSpec();
-        outSchema.RootRecord = DeserializeXmlSchema(outputSchemaText, (_, _a) => a_msg(new ValidationMsg(ErrorStatus.ERROR, _a.Message)));
+        outSchema.RootRecord = DeserializeXmlSchema(outputSchemaText, (_, args) => a_msg(new ValidationMsg(ErrorStatus.ERROR, args.Message)));
         AddDescriptions(outSchema.RootRecord, Resources.ModelDesignerBlock_CommentOutputFields__Wyjście_MD__);
         // Attributes is reset on each load and stays null unless attributes are requested and the
         // manager provides them.
@@ -84,9 +84,8 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
         // Output attributes are always optional fields, described as decision table output and
         // tagged with their id and name.
         fs.Mandatory = false;
-        FieldSpec fsA = fs.SetAnnotation(new ADescription("Output attribute from a decision table"));
-        FieldSpec fsA2 = fsA.SetAnnotation(new AMdTableAttribute(attrInfo.Id, attrInfo.Name));
-        Attributes.Add(fsA2.FData);
+        Attributes.Add(fs.SetAnnotation(new ADescription("Output attribute from a decision table"))
+          .SetAnnotation(new AMdTableAttribute(attrInfo.Id, attrInfo.Name)).FData);
       }
     }
 
@@ -124,7 +123,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
 
       // The schema must declare a top-level element named "dane"; otherwise an exception is
       // thrown.
-      XmlSchemaElement schemaElement = xsdSchema.Items.Cast<XmlSchemaObject>().Where(o => o is XmlSchemaElement).Cast<XmlSchemaElement>().FirstOrDefault(e => e.Name=="dane");
+      XmlSchemaElement schemaElement = xsdSchema.Items.OfType<XmlSchemaElement>().FirstOrDefault(e => e.Name=="dane");
 
       if (schemaElement==null)
         throw new InvalidOperationException(Resources.ModelDesignerBlock_GetSchema_NoRootElementNamed_Dane);
@@ -156,7 +155,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
         // root. Fields found in the data record add a resolver there.
         List<PathResolver> resList = _dynamicSrcResolvers[a_mdInputRs.PathFromRoot()] = new List<PathResolver>();
         foreach (FieldSpec f in a_mdInputRs.Fields) {
-          FieldSpec fs = Rt(a_dataRs, f);
+          FieldSpec fs = FindInRecordOrParents(a_dataRs, f);
           if (fs != null)
             resList.Add(a_dataRs.TryResolvePath(fs.PathFrom(a_dataRs)));
           else
@@ -173,12 +172,12 @@ namespace VTS2.Profiles.ModelDesigner.Blocks {
       }
     }
 
-    internal static FieldSpec Rt(RecordSpec r, FieldSpec f) {
+    internal static FieldSpec FindInRecordOrParents(RecordSpec r, FieldSpec f) {
       if (r == null)
         return null;
       // Looks up the field by name in the given record, then in each parent up to the root, so the
       // nearest match wins. Returns null when no record on the chain has the name.
-      return r.Fields[f.Name] ?? Rt(r.ParentRecord, f);
+      return r.Fields[f.Name] ?? FindInRecordOrParents(r.ParentRecord, f);
     }
 
     private static void CreateSchema(XmlSchemaElement schemaElement, RecordSpec recSpec, Dictionary<SchemaPath, Dictionary<string, string>> dicUnnamedFields) {

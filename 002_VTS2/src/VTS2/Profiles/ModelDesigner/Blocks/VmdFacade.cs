@@ -11,8 +11,8 @@ using VTS2.Base.Data.SchemaRT;
 using VTS2.Base.Data.Types;
 using VTS2.Base.Utilities;
 using VTS2.Profiles.ModelDesigner.Utils;
-using VXV = RentaRel.archITekt.Core.Api;
-using vsd = VTS2.Base.Utils;
+using CoreApi = RentaRel.archITekt.Core.Api;
+using BaseUtils = VTS2.Base.Utils;
 
 namespace VTS2.Profiles.ModelDesigner.Blocks
 {
@@ -26,7 +26,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
 
         public VsInfo Version = new VsInfo(Guid.Empty);
 
-        internal VXV.Algorithms.Selectors.IVersionSelector _versionSelector = new VXV.Algorithms.Selectors.DateVersionSelector(vsd.DateTimeAppNow);
+        internal CoreApi.Algorithms.Selectors.IVersionSelector _versionSelector = new CoreApi.Algorithms.Selectors.DateVersionSelector(BaseUtils.DateTimeAppNow);
 
         /// <summary>
         /// Root of Designer's schema after PrepareBlock (we then copy it and pass to output schema arch-tree?)
@@ -95,7 +95,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             _xmlMappedIn = null;
             if (AddInOutXml)
             {
-                _xmlMappedIn = vmdMountRec.AddChild(new FieldSpec(name: _XML_FLD_IN.NextUniqName((FieldSpec f) => f.Name, vmdMountRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
+                _xmlMappedIn = vmdMountRec.AddChild(new FieldSpec(name: _XML_FLD_IN.NextUniqName(f => f.Name, vmdMountRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
             }
 
             // Only the id is known, so the version is looked up again by id to get its path.
@@ -111,12 +111,9 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
 
             if (string.IsNullOrEmpty(CachedFullSchema))
             {
-                a_error.Invoke(new ValidationMsg(ErrorStatus.Error, "" +
+                a_error.Invoke(new ValidationMsg(ErrorStatus.Error,
                     Properties.Resources.ModelDesignerBlock_GetOutputSchema_Nie_udało_sie_pobrać_wybranej_wersji_modelu__Możliwe__że_model_nie_ma_żadnej_wersji_aktualnej_w_tym_dniu_));
-                if (string.IsNullOrEmpty(CachedFullSchema))
-                {
-                    return null;
-                }
+                return null;
             }
 
             var isSubtree = ValidateRootRecordTreeContainsInputTree(vmdMountRec, out var missingInVmdPaths);
@@ -174,8 +171,8 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                 // These names are made unique against the result record, which already holds the
                 // model's output fields and the input XML field. If it has "Xml_Input", this field
                 // gets the next free name.
-                _xmlOutIn = resultRec.AddChild(new FieldSpec(name: _XML_FLD_IN.NextUniqName((FieldSpec f) => f.Name, resultRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
-                _xmlOut = resultRec.AddChild(new FieldSpec(name: _XML_FLD_OUT.NextUniqName((FieldSpec f) => f.Name, resultRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
+                _xmlOutIn = resultRec.AddChild(new FieldSpec(name: _XML_FLD_IN.NextUniqName(f => f.Name, resultRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
+                _xmlOut = resultRec.AddChild(new FieldSpec(name: _XML_FLD_OUT.NextUniqName(f => f.Name, resultRec.Fields)) { Mandatory = false }.SetAnnotation(ATechnical.UserTechnicalAnnotation, clone: true)).FData;
             }
             // Recursion starts at resultRec, so only the hierarchy reachable from it is marked
             // runtime.
@@ -210,8 +207,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
 
                 // The match needs both the name and the Guid type. LoadFullVersionSchema adds the
                 // same field to the input schema when Dynamic is set.
-                var idField = resultRec.Fields.FirstOrDefault(f => Sm_dynamicTableId.Name == f.Name && f.Type is Vts2Guid);
-                DynamicAlgoIdField = idField;
+                DynamicAlgoIdField = resultRec.Fields.FirstOrDefault(f => Sm_dynamicTableId.Name == f.Name && f.Type is Vts2Guid);
                 if (DynamicAlgoIdField == null)
                 {
                     a_error(new ValidationMsg(ErrorStatus.Error, $"Cannot find guid-typed field named '{Sm_dynamicTableId.Name}', containing ID of the algorithm to call"));
@@ -244,7 +240,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             // diff is done using string comparison (what else?)
             SchemaMerger.DiffByNameRecursively(a_mdRoot, VmdInputSchema.RootRecord,
                 // OnSchemaBothFieldN
-                (FieldSpecF a_f, FieldSpecF a_specF) => { anyMatch = true; },
+                (a_f, a_specF) => { anyMatch = true; },
                 // OnSchemaLeftMissingElement
                 (m1, inputSchemaMissingElement) =>
                 {
@@ -269,7 +265,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             // its cached schema and input schema are cleared, so it loads its version again. Other
             // references, _dynamicWrappers among them, are shared with the source by
             // MemberwiseClone.
-            ret._versionSelector = new VXV.Algorithms.Selectors.DateVersionSelector(vsd.DateTimeAppNow);
+            ret._versionSelector = new CoreApi.Algorithms.Selectors.DateVersionSelector(BaseUtils.DateTimeAppNow);
             return ret;
         }
 
@@ -329,12 +325,11 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                 // case vmd is single-to-single, build vmd output matching flat vmd input
                 //       in case of 1-to-n vmd input may have, but it'll always have mount record
                 //       RootMustMatch will be set to false for 1-to-n
-                var tempOutSchema = _designtimeWrapper.outSchema;
-                VmdOutputSchema = tempOutSchema;
+                VmdOutputSchema = _designtimeWrapper.outSchema;
                 SingleOutputMd = null;
                 SingleOutputMdField = null;
 
-                var outRec = tempOutSchema?.RootRecord?.ChildRecords.FirstOrDefault();
+                var outRec = VmdOutputSchema?.RootRecord?.ChildRecords.FirstOrDefault();
                 FieldSpec outField;
                 // The single-result case applies only when there is exactly one non-error field,
                 // it is non-technical, and there are no child records under the first output
@@ -371,7 +366,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             catch (Exception e)
             {
                 a_msg?.Invoke(new ValidationMsg(ErrorStatus.Error, Properties.Resources.ModelDesignerBlock_ForceGetModelInputSchema_Błąd_pobierania_schematu_wejściowego_modelu__ + e.Message));
-                vsd.VtsDebug(Properties.Resources.ModelDesignerBlock_ForceGetModelInputSchema_Błąd_pobierania_schematu_wejściowego_modelu__ + e, "ModelDesigner");
+                BaseUtils.VtsDebug(Properties.Resources.ModelDesignerBlock_ForceGetModelInputSchema_Błąd_pobierania_schematu_wejściowego_modelu__ + e, "ModelDesigner");
             }
         }
 

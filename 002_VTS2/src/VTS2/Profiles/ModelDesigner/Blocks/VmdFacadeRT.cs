@@ -88,7 +88,6 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             foreach (var f in a_dstRec.RecordSpec.Fields.NonErrorBso)
             {
                 object o = GetValue(a_srcMdGrp, f);
-                var fval = a_dstRec[f.Idx];
                 if (o != null)
                     a_dstRec.SetParsing(f, o);
             }
@@ -108,10 +107,10 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                         // Existing siblings are reused in order and only the surplus groups get
                         // new records; e.g. 2 existing siblings and 3 groups overwrite 2 and
                         // append 1. Extra siblings beyond the group count are kept as they are.
-                        int iGch = childRec?.CountSiblings ?? 0;
+                        int siblingCount = childRec?.CountSiblings ?? 0;
                         for (int i = 0; i < grps.Count; i++)
                         {
-                            DataRecord mainRec = i < iGch
+                            DataRecord mainRec = i < siblingCount
                                 ? childRec.Siblings[i]
                                 : a_dstRec.AppendChild(new DataRecord(rsChild));
                             FillRec(grps[i], mainRec);
@@ -223,8 +222,8 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                     {
                         for (int i = 1; i < childRec.CountSiblings; i++)
                         {
-                            IMdDataGroup cchldGrp = AddChildGroup(a_target, a_topLevel, childRs);
-                            MapRecordImpl(cchldGrp, childRec.Siblings[i], false);
+                            IMdDataGroup siblingGroup = AddChildGroup(a_target, a_topLevel, childRs);
+                            MapRecordImpl(siblingGroup, childRec.Siblings[i], false);
                         }
                     }
                 }
@@ -350,13 +349,12 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
             {
                 FillChildren(a_mdData, a_rec);
             }
-            DataRecord rowRec = a_rec;
             if (Parent.AddInOutXml && Parent._xmlOutIn != null && Parent._xmlOut != null)
             {
-                if (rowRec != null)
+                if (a_rec != null)
                 {
-                    rowRec[Parent._xmlOutIn.Idx] = a_xml;
-                    rowRec[Parent._xmlOut.Idx] = a_mdData.ToXml();
+                    a_rec[Parent._xmlOutIn.Idx] = a_xml;
+                    a_rec[Parent._xmlOut.Idx] = a_mdData.ToXml();
                 }
             }
             if (a_attributesToSet != null)
@@ -476,10 +474,7 @@ namespace VTS2.Profiles.ModelDesigner.Blocks
                 // Attributes are read before Execute, on the mapped input.
                 var attributes = GetTableAttributes(structure);
                 ModelProvider.Execute(structure, Parent._versionSelector);
-                TupleRW < DataRecord, IMdDataStructure, string, List <KeyValuePair<AMdTableAttribute, object>>> entries =
-                    TupleRW.Create(modelInputRec, structure, inputXml, attributes);
-                if (entries != null)
-                    mdResults.Add(entries);
+                mdResults.Add(TupleRW.Create(modelInputRec, structure, inputXml, attributes));
             }
             catch (DescribedException e)
             {

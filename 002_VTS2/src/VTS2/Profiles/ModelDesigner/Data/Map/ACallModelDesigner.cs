@@ -106,11 +106,11 @@ namespace VTS2.Profiles.ModelDesigner.Data.Map
 		/// </summary>
 		public bool Equals( ACallModelDesigner other )
 		{
-			Guid? thisID = other?.CurrentVersionID;
-			Guid thatID = CurrentVersionID;
-			if( thisID == null ) return false;
+			Guid? otherID = other?.CurrentVersionID;
+			Guid thisID = CurrentVersionID;
+			if( otherID == null ) return false;
 
-			return thisID.Value == thatID;
+			return otherID.Value == thisID;
 		}
 
 		public IRequiredSchemaCheck GetReqSchema(IServiceProvider a_services, RecordSpecF a_rec)

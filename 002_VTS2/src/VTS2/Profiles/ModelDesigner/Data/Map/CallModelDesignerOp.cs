@@ -141,7 +141,7 @@ namespace VTS2.Profiles.ModelDesigner.Data.Map
 				a_schemaObject.SetAnnotation(VmdInfo, true);
 			
 			_vmdFacade.Version = VmdInfo.ModelVersion;
-			((AnnotationBase)VmdInfo)._operation = this;
+			VmdInfo._operation = this;
 
 			// Errors are collected only when a list is given; the mark pass passes null, so its
 			// errors are dropped.
@@ -173,9 +173,9 @@ namespace VTS2.Profiles.ModelDesigner.Data.Map
 		/// </summary>
 		public bool TryEditAnnotation(BaseSchemaObject a_obj, AnnotationBase a_ann)
 		{
-			if (a_ann is ACallModelDesigner jSw)
+			if (a_ann is ACallModelDesigner jVmdInfo)
 			{
-				VmdInfo = jSw;
+				VmdInfo = jVmdInfo;
 				return true;
 			}
 
